@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
-using ServerQuickConnect;
 using TMPro;
 using UnityEngine;
 using Xunit;
