@@ -317,12 +317,12 @@ namespace ServerQuickConnect
                 return;
             // An empty or unparsable colour setting leaves the template's text colour unchanged.
             bool hasButtonColor = TryGetButtonColor(out Color buttonColor);
-            Text text1 = textTransform.GetComponent<Text>();
-            if (text1)
+            Text uiText = textTransform.GetComponent<Text>();
+            if (uiText)
             {
-                text1.text = text;
+                uiText.text = text;
                 if (hasButtonColor)
-                    text1.color = buttonColor;
+                    uiText.color = buttonColor;
             }
             TMP_Text tmp = textTransform.GetComponent<TMP_Text>();
             if (tmp)
