@@ -30,7 +30,7 @@ namespace ServerQuickConnect
             int port = ServerQuickConnectPlugin.CE_QuickConnect_Port.Value;
             // The port is checked against 1..65535 before the cast to ushort, so a value such as
             // 70000 is rejected instead of wrapping to 4464.
-            if (string.IsNullOrWhiteSpace(host) || port < 1 || port > 65535)
+            if (string.IsNullOrWhiteSpace(host) || port < 1 || port > ushort.MaxValue)
             {
                 ShowError("invalid");
                 return;
