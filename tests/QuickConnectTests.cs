@@ -50,7 +50,7 @@ public class QuickConnectTests
     private static void Sees(string text) => Assert.Contains(text, Host.Screen());
 
     [Fact]
-    public void Job1_StartBindsConfigAndPatches()
+    public void StartBindsConfigAndPatches()
     {
         Assert.Equal(2457, PortAtStart);
         foreach (string line in new[] { "Enabled = True", "IP = ", "Port = 2457", "Password = ", "ButtonText = Quick connect", "ButtonColor = " })
@@ -59,7 +59,7 @@ public class QuickConnectTests
     }
 
     [Fact]
-    public void Job2_ButtonClonedFirstAndReusedWithoutStacking()
+    public void ButtonClonedFirstAndReusedWithoutStacking()
     {
         // A click that fails at once shows each handler that runs, before and after the menu is set up again.
         CE_QuickConnect_IP.Value = "";
@@ -76,7 +76,7 @@ public class QuickConnectTests
     [Theory]
     [InlineData("")]
     [InlineData("gold")]
-    public void Job2_BadColourKeepsTemplates(string colour)
+    public void BadColourKeepsTemplates(string colour)
     {
         CE_QuickConnect_ButtonColor.Value = colour;
         Host.OpenMenu();
@@ -84,7 +84,7 @@ public class QuickConnectTests
     }
 
     [Fact]
-    public void Job2_DisabledShowsNoButton()
+    public void DisabledShowsNoButton()
     {
         CE_QuickConnect_Enabled.Value = false;
         Host.OpenMenu();
@@ -94,7 +94,7 @@ public class QuickConnectTests
     [Theory]
     [InlineData("secret", "password: secret;")]
     [InlineData("", "password: none;")]
-    public void Job3_ClickQueuesJoin(string password, string seen)
+    public void ClickQueuesJoin(string password, string seen)
     {
         CE_QuickConnect_Password.Value = password;
         Host.Do("click");
@@ -105,7 +105,7 @@ public class QuickConnectTests
     [Theory]
     [InlineData("", 2456)]
     [InlineData("127.0.0.1", 70000)]
-    public void Job3_BadAddressWarns(string ip, int port)
+    public void BadAddressWarns(string ip, int port)
     {
         CE_QuickConnect_IP.Value = ip;
         CE_QuickConnect_Port.Value = port;
@@ -123,7 +123,7 @@ public class QuickConnectTests
     [InlineData("ProceedJoinRequest", nameof(Throw), "Could not start the connection. Check the log.")]
     [InlineData("JoinServer", nameof(Skip), "popup: none")]
     [InlineData("JoinServer", nameof(Throw), "popup: none")]
-    public void Job3And4_FailedJoinEnds(string method, string prefix, string popup)
+    public void FailedJoinEnds(string method, string prefix, string popup)
     {
         var harmony = new Harmony("tests");
         harmony.Patch(AccessTools.Method(typeof(FejdStartup), method), new HarmonyMethod(typeof(QuickConnectTests), prefix));
@@ -143,7 +143,7 @@ public class QuickConnectTests
     }
 
     [Fact]
-    public void Job4_ConnectedEndsJoin()
+    public void ConnectedEndsJoin()
     {
         Host.Do("click");
         Host.Do("character");
@@ -160,7 +160,7 @@ public class QuickConnectTests
     [InlineData("disconnect")]
     [InlineData("shutdown")]
     [InlineData("menu")]
-    public void Job4_EventEndsJoin(string word)
+    public void EventEndsJoin(string word)
     {
         Host.Do("click");
         Host.Do(word);
@@ -168,7 +168,7 @@ public class QuickConnectTests
     }
 
     [Fact]
-    public void Job4_OtherPeerOrNotConnectedKeepsJoin()
+    public void OtherPeerOrNotConnectedKeepsJoin()
     {
         Host.Do("click");
         Host.Net.Disconnect(new ZNetPeer());
@@ -177,7 +177,7 @@ public class QuickConnectTests
     }
 
     [Fact]
-    public void Job4_NewerPasswordKept()
+    public void NewerPasswordKept()
     {
         Host.Do("click");
         FejdStartup.ServerPassword = "typed";
@@ -186,7 +186,7 @@ public class QuickConnectTests
     }
 
     [Fact]
-    public void Job5_WarningInPortugueseOnlyForPortugueseBrazilian()
+    public void WarningInPortugueseOnlyForPortugueseBrazilian()
     {
         CE_QuickConnect_IP.Value = "";
         Host.Do("language=Portuguese");
@@ -199,7 +199,7 @@ public class QuickConnectTests
     }
 
     [Fact]
-    public void Job6_LanguageChangeRefreshes()
+    public void LanguageChangeRefreshes()
     {
         CE_QuickConnect_ButtonText.Value = "Join the server";
         CE_QuickConnect_Enabled.Value = false;
